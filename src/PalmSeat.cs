@@ -1,5 +1,4 @@
 using BepInEx.Logging;
-using Item = global::Item;
 
 namespace WhaleCellSkins;
 
