@@ -17,6 +17,12 @@ internal static class Targets
         Postfix(harmony, typeof(LG_PowerGenerator_Core), nameof(LG_PowerGenerator_Core.Setup), nameof(GeneratorSetUp));
         Postfix(harmony, typeof(LG_PowerGenerator_Core), nameof(LG_PowerGenerator_Core.SyncStatusChanged),
             nameof(GeneratorPowerChanged));
+        Postfix(harmony, typeof(CarryItemPickup_Core), nameof(CarryItemPickup_Core.Setup), nameof(CellSetUp));
+        Postfix(harmony, typeof(ItemEquippable), nameof(ItemEquippable.OnWield), nameof(CellWielded));
+        Postfix(harmony, typeof(CarryItemEquippableFirstPerson), nameof(CarryItemEquippableFirstPerson.OnWield),
+            nameof(FirstPersonCellWielded));
+        Postfix(harmony, typeof(CarryItemEquippableFirstPerson), nameof(CarryItemEquippableFirstPerson.SetFPSRendering),
+            nameof(FirstPersonRenderingSwitched));
     }
 
     private static void Postfix(Harmony harmony, Type type, string method, string patch) =>
@@ -45,6 +51,48 @@ internal static class Targets
                 Plates(model, body, state.status == ePowerGeneratorStatus.Powered);
             }
         });
+
+    private static void CellSetUp(CarryItemPickup_Core __instance) =>
+        Guard("cell", __instance, () => Cell(__instance.transform.Find("g_Generator_Cell"), Fit.Pose.Ground));
+
+    private static void CellWielded(ItemEquippable __instance) =>
+        Guard("cell", __instance, () => Cell(__instance.transform.Find("g_Generator_Cell"), Fit.Pose.Carried));
+
+    private static void FirstPersonCellWielded(CarryItemEquippableFirstPerson __instance) =>
+        Guard("cell", __instance, () =>
+        {
+            var graphics = __instance.transform.Find("Generator_Cell");
+            var visual = Cell(graphics != null ? graphics.Find("g_Generator_Cell") : null, Fit.Pose.FirstPerson);
+            if (visual != null)
+            {
+                PalmSeat.Bind(visual.transform.parent, graphics!, __instance, "wield");
+                visual.ArmComparison(__instance.ItemCamera);
+            }
+        });
+
+    private static void FirstPersonRenderingSwitched(CarryItemEquippableFirstPerson __instance, bool enabled) =>
+        Guard("cell", __instance, () =>
+        {
+            var visual = __instance.transform.Find("Generator_Cell/g_Generator_Cell/WCS.BatchVisual");
+            if (visual != null)
+            {
+                visual.GetComponent<BatchVisual>().SyncBoundProjection(enabled, receipt: true);
+            }
+        });
+
+    /// <summary>Dresses a cell body in the GPU; an item without one is not a cell and is left alone.</summary>
+    private static BatchVisual? Cell(Transform? body, Fit.Pose pose)
+    {
+        if (body == null)
+        {
+            return null;
+        }
+        var mesh = body.GetComponent<MeshFilter>()?.sharedMesh;
+        var source = body.GetComponent<MeshRenderer>();
+        Fit.Require(mesh != null && source != null, "stock cell body has no mesh renderer");
+        BatchVisual.Attach(body, source!, Fit.Prepare(mesh!.bounds, pose), worldPickup: pose == Fit.Pose.Ground);
+        return body.Find("WCS.BatchVisual").GetComponent<BatchVisual>();
+    }
 
     private static (Transform Model, Transform Body) Generator(LG_PowerGenerator_Core generator)
     {

@@ -218,7 +218,7 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        private Color32[] pixels;
+        internal Color32[] pixels;
         private bool readable = true;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
