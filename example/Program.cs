@@ -30,3 +30,16 @@ Host.RunFrames(10);
 Host.Release(KeyCode.F9);
 Host.Release(KeyCode.RightControl);
 Host.RunFrames(10);
+
+var camera = new GameObject("Main Camera").AddComponent<Camera>();
+RenderPipe.Serve(camera);
+var striker = new GameObject("Striker");
+striker.AddComponent<MeshRenderer>();
+striker.AddComponent<ShadowEnemyRenderer>();
+var decay = new GameObject("Striker_DecayRenderer");
+decay.AddComponent<ShadowEnemyRenderer>();
+Host.RunFrames(300);
+ShadowEnemyRenderer.Instances.Add(null!);
+Host.RunFrames(100);
+UnityEngine.Object.Destroy(decay);
+Host.RunFrames(300);
