@@ -70,15 +70,7 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string section, string key, T defaultValue, string description, T value)
-        {
-            Section = section; Key = key; DefaultValue = defaultValue; Description = description; Value = value;
-        }
-
-        internal string Section { get; }
-        internal string Key { get; }
-        internal T DefaultValue { get; }
-        internal string Description { get; }
+        internal ConfigEntry(T value) => Value = value;
         public T Value { get; set; }
     }
 
@@ -111,7 +103,7 @@ namespace BepInEx.Configuration
         {
             var value = defaultValue;
             if (read.TryGetValue((section, key), out var text) && Parse(text, out T parsed)) value = parsed;
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description, value);
+            var entry = new ConfigEntry<T>(value);
             bound.RemoveAll(b => b.Section == section && b.Key == key);
             bound.Add((section, key, description, Text(defaultValue), () => Text(entry.Value)));
             Save();

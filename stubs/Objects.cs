@@ -35,7 +35,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => Alive(o);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && !Alive(this);
         public override int GetHashCode() => id;
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
@@ -134,8 +133,6 @@ namespace UnityEngine
 
         public Matrix4x4 localToWorldMatrix =>
             (parent is null ? Matrix4x4.identity : parent.localToWorldMatrix) * Matrix4x4.TRS(localPosition, localRotation, localScale);
-
-        public Transform GetChild(int index) => children[index];
 
         /// <summary>Only the local pose is kept (worldPositionStays: false is what callers pass).</summary>
         public void SetParent(Transform newParent, bool worldPositionStays)

@@ -67,7 +67,6 @@ namespace UnityEngine
         private readonly Dictionary<string, Color> colors = new();
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : new Color(0, 0, 0, 0);
-        public bool isEmpty => colors.Count == 0;
         internal void Clear() => colors.Clear();
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -90,7 +89,7 @@ namespace UnityEngine
         private List<int[]> subMeshes = new() { Array.Empty<int>() };
 
         public IndexFormat indexFormat { get; set; }
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; private set; }
         public bool isReadable => true;
         public int vertexCount => vertexArray.Length;
         public int subMeshCount => subMeshes.Count;
@@ -282,8 +281,6 @@ namespace UnityEngine
         public static Camera current { get; private set; }
         public float fieldOfView { get; set; } = 60f;
         public float aspect { get; set; } = 16f / 9f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public RenderingPath actualRenderingPath => RenderingPath.DeferredShading;
 
         /// <summary>World to view, with the view looking down −z as the engine's cameras do.</summary>
@@ -297,7 +294,7 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+        public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, 0.3f, 1000f);
 
         /// <summary>Draws nothing: the pre-cull that the game hooks runs, and what it throws goes to the log.</summary>
         internal void Render()

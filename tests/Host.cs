@@ -49,7 +49,7 @@ public sealed class Loaded
         ForgetArt();
         Plugin.Root = root;
         try { action(); }
-        finally { Plugin.Root = ArtRoot; ForgetArt(); }
+        finally { Plugin.Root = ArtRoot; ForgetArt(); Directory.Delete(root, true); }
     }
 
     internal static Transform Child(Component item, string path) => item.transform.Find(path);
