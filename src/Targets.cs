@@ -33,11 +33,7 @@ internal static class Targets
         Guard("generator", __instance, () =>
         {
             var (model, body) = Generator(__instance);
-            var mesh = body.GetComponent<MeshFilter>()?.sharedMesh;
-            var source = body.GetComponent<MeshRenderer>();
-            Fit.Require(mesh != null && source != null, "stock generator body has no mesh renderer");
-            var product = Fit.Prepare(mesh!.bounds, Fit.Pose.Housing);
-            BatchVisual.Attach(body, source!, product, worldPickup: false);
+            Dress(body, Fit.Pose.Housing);
             Plates(model, body, __instance.CurrentState.status == ePowerGeneratorStatus.Powered);
         });
 
@@ -53,16 +49,16 @@ internal static class Targets
         });
 
     private static void CellSetUp(CarryItemPickup_Core __instance) =>
-        Guard("cell", __instance, () => Cell(__instance.transform.Find("g_Generator_Cell"), Fit.Pose.Ground));
+        Guard("cell", __instance, () => Dress(__instance.transform.Find("g_Generator_Cell"), Fit.Pose.Ground));
 
     private static void CellWielded(ItemEquippable __instance) =>
-        Guard("cell", __instance, () => Cell(__instance.transform.Find("g_Generator_Cell"), Fit.Pose.Carried));
+        Guard("cell", __instance, () => Dress(__instance.transform.Find("g_Generator_Cell"), Fit.Pose.Carried));
 
     private static void FirstPersonCellWielded(CarryItemEquippableFirstPerson __instance) =>
         Guard("cell", __instance, () =>
         {
             var graphics = __instance.transform.Find("Generator_Cell");
-            var visual = Cell(graphics != null ? graphics.Find("g_Generator_Cell") : null, Fit.Pose.FirstPerson);
+            var visual = Dress(graphics != null ? graphics.Find("g_Generator_Cell") : null, Fit.Pose.FirstPerson);
             if (visual != null)
             {
                 PalmSeat.Bind(visual.transform.parent, graphics!, __instance, "wield");
@@ -80,8 +76,11 @@ internal static class Targets
             }
         });
 
-    /// <summary>Dresses a cell body in the GPU; an item without one is not a cell and is left alone.</summary>
-    private static BatchVisual? Cell(Transform? body, Fit.Pose pose)
+    /// <summary>
+    /// Draws the pose's fitted art in place of the stock body; an item without a cell body is not a
+    /// cell and is left alone.
+    /// </summary>
+    private static BatchVisual? Dress(Transform? body, Fit.Pose pose)
     {
         if (body == null)
         {
@@ -89,7 +88,7 @@ internal static class Targets
         }
         var mesh = body.GetComponent<MeshFilter>()?.sharedMesh;
         var source = body.GetComponent<MeshRenderer>();
-        Fit.Require(mesh != null && source != null, "stock cell body has no mesh renderer");
+        Fit.Require(mesh != null && source != null, "stock body has no mesh renderer");
         BatchVisual.Attach(body, source!, Fit.Prepare(mesh!.bounds, pose), worldPickup: pose == Fit.Pose.Ground);
         return body.Find("WCS.BatchVisual").GetComponent<BatchVisual>();
     }
