@@ -218,7 +218,9 @@ internal static class Assets
                     m.EnableKeyword("_EMISSION");
                     m.SetTexture("_EmissionMap", emissiveTexture ?? mainTexture);
                     m.globalIlluminationFlags = MaterialGlobalIlluminationFlags.None;
-                    var glow = new Glow(m, emissive);
+                    // The first three whale materials are tracked at gain 0, so SetEmission keeps
+                    // the black colour set below.
+                    var glow = new Glow(m, name == "whale" && i <= 2 ? 0 : emissive);
                     Apply(glow);
                     glows.Add(glow);
                 }

@@ -73,6 +73,10 @@ public sealed class GeneratorTests
             generator.SyncStatusChanged(Powered, false);
             Assert.Equal(Color.black, Slot(1, "_EmissionColor"));
             Assert.Equal(skin.sharedMaterials[1].color * new Color(0.32f, 0.93f, 1f, 1f), Slot(1, "_Color"));
+            // The whale's own emission stays black: only the power block lights it.
+            Assets.SetEmission(true);
+            var emission = skin.sharedMaterials[1].GetColor("_EmissionColor");
+            Assert.Equal((0f, 0f, 0f), (emission.r, emission.g, emission.b));
         }
         finally
         {
