@@ -10,7 +10,7 @@ namespace WhaleCellSkins;
 internal static class Fit
 {
     internal enum Pose { Housing, Carried, Ground, FirstPerson }
-    internal const float DefaultGripLiftCm = 5.888967f;
+    internal const float DefaultGripLiftCm = Grip.DefaultLiftCm;
     internal sealed record Product(Mesh Mesh, Material[] Materials, Bounds Original,
         float Scale, float Lift, GripSurface.Stats Surface, float Shift, string Stamp);
     /// <summary>
@@ -188,7 +188,7 @@ internal static class Fit
             if (pose == Pose.FirstPerson)
             {
                 // The floor is the higher of the two values, less the shared 0.0002 tolerance.
-                Require(actual.min.y >= Math.Max(-0.14354299f, -0.042305492f) - 0.0002f,
+                Require(actual.min.y >= Math.Max(Grip.LeftHandAnchorMeshY, Grip.RightHandAnchorMeshY) - 0.0002f,
                     "first-person art sinks below a measured grip anchor");
                 Require(actual.max.y <= original.max.y + 0.025f + 0.0002f, "first-person art protrudes above the authored crown");
             }

@@ -22,7 +22,7 @@ internal static class PalmSeat
     Fit.Require(grip != null, "FP authored left grip missing");
     var fit = Fit.Relative(graphics, body).inverse * Fit.Relative(graphics, grip);
     Fit.Require(Fit.Near(fit.MultiplyPoint3x4(UnityEngine.Vector3.zero),
-                         new UnityEngine.Vector3(0.084919f, -0.14354299f, 0.077723f)),
+                         new UnityEngine.Vector3(Grip.LeftHandMeshX, Grip.LeftHandAnchorMeshY, Grip.LeftHandMeshZ)),
                 "FP grip geometry changed");
     var mesh = visual.GetComponent<UnityEngine.MeshFilter>().sharedMesh;
     var bounds = mesh.bounds;
@@ -40,14 +40,14 @@ internal static class PalmSeat
     bool top = Enabled && Grip.Mode == Grip.Align.TopSurface;
     // In top mode the median surface lands at the stock height. Example: ExtraCm 0 and
     // mesh2GlobalMaximum 0.05 give center.y ≈ 0.0717.
-    center.y = top ? 0.12167752f + Grip.ExtraCm / 80f - mesh2GlobalMaximum
+    center.y = top ? Grip.StockUpP90MeshY + Grip.ExtraCm / Grip.CmPerMesh - mesh2GlobalMaximum
                    : reservation.Shift * 0.27999997f;
     visual.localScale = Scale * UnityEngine.Vector3.one;
     visual.localRotation = UnityEngine.Quaternion.identity;
     visual.localPosition = center;
     Plugin.LogSource.LogInfo($"WCS_FP_GRIP phase={phase} mode=native-lid scale={Scale:F2} " +
                              $"artOnly=True topMeshY={mesh2GlobalMaximum + center.y:F5} " +
-                             $"stockP90={0.12167752f:F5}");
+                             $"stockP90={Grip.StockUpP90MeshY:F5}");
   }
 
   /// <summary>

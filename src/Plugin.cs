@@ -28,7 +28,7 @@ public sealed class Plugin : BasePlugin
       "TopSurface：对齐主要顶面；Centroid：对齐表面几何重心高度；Lift：使用旧版手动高度。");
     var graspOffset = Config.Bind("FirstPerson", "GripExtraCm", 0f,
       "顶面或重心对齐后微调的厘米数。");
-    var graspLift = Config.Bind("FirstPerson", "GripLiftCm", 5.888967f,
+    var graspLift = Config.Bind("FirstPerson", "GripLiftCm", Grip.DefaultLiftCm,
       "仅在 Align=Lift 时使用的手动底面高度（厘米）。");
     // Read once at load, so later edits take effect only after a restart. It only matters when
     // Align is TopSurface.
