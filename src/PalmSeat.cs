@@ -26,27 +26,27 @@ internal static class PalmSeat
                 "FP grip geometry changed");
     var mesh = visual.GetComponent<UnityEngine.MeshFilter>().sharedMesh;
     var bounds = mesh.bounds;
-    // Only meshes that Fit.Owned returns a reservation for are accepted; any other mesh throws.
-    var reservation = Fit.Owned(mesh) ?? throw new System.InvalidOperationException("Not our FP mesh");
-    var originalBounds = reservation.Original;
+    // Only meshes that Fit.Owned returns a product for are accepted; any other mesh throws.
+    var product = Fit.Owned(mesh) ?? throw new System.InvalidOperationException("Not our FP mesh");
+    var originalBounds = product.Original;
     var center = originalBounds.center - bounds.center * Scale;
     // Aligns the scaled bounds to the original bounds' centre, then shifts x by a quarter of the
     // width difference.
     center.x -= (originalBounds.size.x - bounds.size.x * Scale) * 0.25f;
-    // Height of the upward median surface after the reservation's shift and scale, and then the
+    // Height of the upward median surface after the product's shift and scale, and then the
     // global Scale.
-    float mesh2GlobalMaximum = Scale * (reservation.Shift + reservation.Surface.UpMedianY
-                                                          * reservation.Scale);
+    float surfaceY = Scale * (product.Shift + product.Surface.UpMedianY
+                                            * product.Scale);
     bool top = Enabled && Grip.Mode == Grip.Align.TopSurface;
     // In top mode the median surface lands at the stock height. Example: ExtraCm 0 and
-    // mesh2GlobalMaximum 0.05 give center.y ≈ 0.0717.
-    center.y = top ? Grip.StockUpP90MeshY + Grip.ExtraCm / Grip.CmPerMesh - mesh2GlobalMaximum
-                   : reservation.Shift * 0.27999997f;
+    // surfaceY 0.05 give center.y ≈ 0.0717.
+    center.y = top ? Grip.StockUpP90MeshY + Grip.ExtraCm / Grip.CmPerMesh - surfaceY
+                   : product.Shift * 0.27999997f;
     visual.localScale = Scale * UnityEngine.Vector3.one;
     visual.localRotation = UnityEngine.Quaternion.identity;
     visual.localPosition = center;
     Plugin.LogSource.LogInfo($"WCS_FP_GRIP phase={phase} mode=native-lid scale={Scale:F2} " +
-                             $"artOnly=True topMeshY={mesh2GlobalMaximum + center.y:F5} " +
+                             $"artOnly=True topMeshY={surfaceY + center.y:F5} " +
                              $"stockP90={Grip.StockUpP90MeshY:F5}");
   }
 

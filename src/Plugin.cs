@@ -22,7 +22,7 @@ public sealed class Plugin : BasePlugin
   {
     LogSource = Log;
     Root = System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location)!;
-    var config = Config.Bind("Visuals", "EnableEmission", true,
+    var emission = Config.Bind("Visuals", "EnableEmission", true,
       "已供电鲸鱼娘和优香 3080 的局部自发光。关闭后电桩仅以颜色表示供电。修改后重启生效。");
     var graspMode = Config.Bind("FirstPerson", "Align", Grip.Align.TopSurface,
       "TopSurface：对齐主要顶面；Centroid：对齐表面几何重心高度；Lift：使用旧版手动高度。");
@@ -36,7 +36,7 @@ public sealed class Plugin : BasePlugin
       "TopSurface 模式下将显卡主顶盖对齐原版电池较高的可见表面，不移动双手。false 保留基础高度。").Value;
     Fit.ConfigureGrip(graspMode.Value, graspOffset.Value, graspLift.Value);
     Log.LogInfo("WCS " + Grip.Describe);
-    Assets.SetEmission(config.Value);
+    Assets.SetEmission(emission.Value);
     ClassInjector.RegisterTypeInIl2Cpp<BatchVisual>();
     ClassInjector.RegisterTypeInIl2Cpp<GeneratorPlates>();
     var harmony = new Harmony("local.WhaleCellSkins");
