@@ -120,7 +120,6 @@ internal static class FpChildMaterial
             filterMode = source.filterMode,
             anisoLevel = source.anisoLevel
         };
-        Texture2D retained = print;
         try
         {
             print.SetPixels32(pixels);
@@ -135,7 +134,7 @@ internal static class FpChildMaterial
         catch
         {
             // The half-built print is destroyed, and the exception still reaches Build.
-            UnityEngine.Object.Destroy(retained);
+            UnityEngine.Object.Destroy(print);
             throw;
         }
     }
